@@ -20,6 +20,11 @@ namespace nsTelvaFen
         #endregion
 
         #region コンストラクタ
+        static TelvaFen()
+        {
+            // Shift-JIS (ja-JP) は CodePages プロバイダーの登録後にのみ使える
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        }
         public TelvaFen()
         {
             InitMember(null);
@@ -612,6 +617,7 @@ namespace nsTelvaFen
         public bool WritePrivateProfileString(string szSection, string szKey, string szValue, string szFileName)
         {
             bool blRet = true;
+            bool blRetFlag;
             Dictionary<string, string> dicCopySection;
 
             this.ClearError();
@@ -653,8 +659,8 @@ namespace nsTelvaFen
                             // A failed read is not an error here. The buffer is reset to empty and
                             // marked as loaded, so the write creates the file's contents from
                             // scratch when it is saved.
-                            blRet = this.ReadINIFile();
-                            if (blRet == false)
+                            blRetFlag = this.ReadINIFile();
+                            if (blRetFlag == false)
                             {
                                 // 自動新規追加
                                 this.InitMemberDictionary();
@@ -676,11 +682,11 @@ namespace nsTelvaFen
 
                     // Keyの登録か変更
 
-                    blRet = m_dicRoot.TryGetValue(szSection, out dicCopySection); // 対象セクションを取得
-                    if (blRet == true)
+                    blRetFlag = m_dicRoot.TryGetValue(szSection, out dicCopySection); // 対象セクションを取得
+                    if (blRetFlag == true)
                     {
-                        blRet = dicCopySection.ContainsKey(szKey);
-                        if (blRet == true)
+                        blRetFlag = dicCopySection.ContainsKey(szKey);
+                        if (blRetFlag == true)
                         {
                             // A null value is stored as given, and it is written out as "key="
                             // because string concatenation treats null as empty.
