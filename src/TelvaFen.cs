@@ -17,6 +17,7 @@ namespace nsTelvaFen
         private bool m_blModify;
         private bool m_blEndingBufferFlash;
         private bool m_blNewFile;
+        private string m_szCultureName;
         #endregion
 
         #region コンストラクタ
@@ -176,6 +177,8 @@ namespace nsTelvaFen
                 // Flushing stays on unless the caller turns it off.
                 m_blEndingBufferFlash = true; // 使用者が触らない限りバッファフラッシュは有効
                 m_blNewFile = false;
+                // エンコードは作成したスレッドのカルチャで決める (ファイナライザーのスレッドで変わらないように)
+                m_szCultureName = Thread.CurrentThread.CurrentCulture.Name;
 
                 blRet = true;
             }
@@ -199,6 +202,20 @@ namespace nsTelvaFen
             {
                 m_dicRoot.Clear();
                 GC.Collect();
+            }
+        }
+        private void ChangeFile(string szFileName)
+        {
+            // [内容] 別のファイル名が指定されたら対象ファイルを切り替える
+            //   EndingBufferFlash が有効で未保存の変更があれば、先に旧ファイルへ書き出す
+            //   書き出せなかった時は切り替えずに例外で失敗を返す
+            if (m_blReadFile == true && szFileName != m_szFileName)
+            {
+                if (m_blEndingBufferFlash == true && m_blModify == true && this.WriteINIFile() == false)
+                {
+                    throw new IOException(m_szErrorMessage);
+                }
+                m_blReadFile = false;
             }
         }
 
@@ -228,10 +245,10 @@ namespace nsTelvaFen
             Dictionary<string, string> dicCopySection = new Dictionary<string, string>();
             Encoding sEncode;
 
-            // The encoding is chosen from the calling thread's culture each time. Reading and
-            // writing on threads with different cultures can therefore change the file's encoding:
-            // ja-JP uses Shift-JIS, and every other culture uses UTF-8.
-            if (Thread.CurrentThread.CurrentCulture.Name == "ja-JP")
+            // The encoding is chosen from the culture of the thread that made this object, so
+            // reading and writing on other threads keep it: ja-JP uses Shift-JIS, and every other
+            // culture uses UTF-8.
+            if (m_szCultureName == "ja-JP")
             {
                 sEncode = Encoding.GetEncoding("shift-jis"); // 日本語シフトJIS固定
             }
@@ -242,7 +259,7 @@ namespace nsTelvaFen
             this.ClearError();
             try
             {
-                if (m_szFileName != null)
+                if (m_szFileName != null && m_szFileName.Length > 0)
                 {
                     if (false == File.Exists(m_szFileName))
                     {
@@ -389,7 +406,7 @@ namespace nsTelvaFen
             Encoding sEncode;
             // This must match the encoding choice in ReadINIFile, or a round trip would corrupt
             // non-ASCII text.
-            if (Thread.CurrentThread.CurrentCulture.Name == "ja-JP")
+            if (m_szCultureName == "ja-JP")
             {
                 sEncode = Encoding.GetEncoding("shift-jis"); // 日本語シフトJIS固定
             }
@@ -402,7 +419,7 @@ namespace nsTelvaFen
             // true without touching the disk.
             if (m_blReadFile == true)
             {
-                if (m_szFileName != null)
+                if (m_szFileName != null && m_szFileName.Length > 0)
                 {
 
                     try
@@ -539,18 +556,22 @@ namespace nsTelvaFen
                     }
                     else
                     {
-                        // A different file name counts as a switch of target. The buffer for the
-                        // old file is written out first when EndingBufferFlash is on, then
-                        // replaced by the new file's contents. When EndingBufferFlash is off,
-                        // pending edits to the old file are dropped.
+                        // A different file name counts as a switch of target. Unsaved edits to the
+                        // old file are written out first when EndingBufferFlash is on, then the
+                        // buffer is replaced by the new file's contents. If that write fails, the
+                        // old file stays the target and the default is returned with the error.
+                        // When EndingBufferFlash is off, pending edits to the old file are dropped.
                         if (szFileName != null && szFileName != m_szFileName)
                         {
-                            if (m_blEndingBufferFlash == true)
+                            if (m_blEndingBufferFlash == true && m_blModify == true)
                             {
                                 blRetFlag = this.WriteINIFile();
                             }
-                            m_szFileName = szFileName;
-                            blRetFlag = this.ReadINIFile();
+                            if (blRetFlag == true)
+                            {
+                                m_szFileName = szFileName;
+                                blRetFlag = this.ReadINIFile();
+                            }
                             if (blRetFlag == false)
                             {
                                 szRetStr = null;
@@ -653,15 +674,21 @@ namespace nsTelvaFen
                     // 一応ファイルの更新を確認する            
                     if (m_blNewFile == false)
                     {
+                        // 別のファイル名ならそちらへ切り替える
+                        this.ChangeFile(szFileName);
                         if (m_blReadFile == false)
                         {
                             m_szFileName = szFileName;
-                            // A failed read is not an error here. The buffer is reset to empty and
+                            // A missing file is not an error here. The buffer is reset to empty and
                             // marked as loaded, so the write creates the file's contents from
-                            // scratch when it is saved.
+                            // scratch when it is saved. An existing file that cannot be read fails.
                             blRetFlag = this.ReadINIFile();
                             if (blRetFlag == false)
                             {
+                                if (File.Exists(m_szFileName) == true)
+                                {
+                                    throw new IOException(m_szErrorMessage);
+                                }
                                 // 自動新規追加
                                 this.InitMemberDictionary();
                                 // m_blReadFile must be true here, or WriteINIFile and the
@@ -674,6 +701,7 @@ namespace nsTelvaFen
                     else
                     {
                         // 自動新規追加
+                        m_szFileName = szFileName;
                         this.InitMemberDictionary();
                         m_blReadFile = true;
                         m_blModify = false;
@@ -762,6 +790,8 @@ namespace nsTelvaFen
                 }
                 else
                 {
+                    // 別のファイル名ならそちらへ切り替える
+                    this.ChangeFile(szFileName);
                     // ファイルがロードされていなかったらロードする
                     if (m_blReadFile == false)
                     {
@@ -769,6 +799,11 @@ namespace nsTelvaFen
                         blRet = this.ReadINIFile();
                         if (blRet == false)
                         {
+                            if (File.Exists(m_szFileName) == true)
+                            {
+                                // 読めない既存ファイルを空のバッファで上書きしない
+                                throw new IOException(m_szErrorMessage);
+                            }
                             // 自動新規追加
                             this.InitMemberDictionary();
                             m_blReadFile = true;
@@ -841,6 +876,8 @@ namespace nsTelvaFen
                 }
                 else
                 {
+                    // 別のファイル名ならそちらへ切り替える
+                    this.ChangeFile(szFileName);
                     // ファイルがロードされていなかったらロードする
                     if (m_blReadFile == false)
                     {
@@ -848,6 +885,11 @@ namespace nsTelvaFen
                         blRet = this.ReadINIFile();
                         if (blRet == false)
                         {
+                            if (File.Exists(m_szFileName) == true)
+                            {
+                                // 読めない既存ファイルを空のバッファで上書きしない
+                                throw new IOException(m_szErrorMessage);
+                            }
                             // 自動新規追加
                             this.InitMemberDictionary();
                             m_blReadFile = true;

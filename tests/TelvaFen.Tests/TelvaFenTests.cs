@@ -74,6 +74,9 @@ namespace nsTelvaFen.Tests
             Assert.True(t.WritePrivateProfileString("S", "k", "2"));
             Assert.Equal("y", t.GetPrivateProfileString("T", "x", "", szNew));
             Assert.Equal(szExpected, new TelvaFen(szOld).GetPrivateProfileString("S", "k", ""));
+            // 変更のないファイルは切り替えで書き直さない
+            Assert.Equal(szExpected, t.GetPrivateProfileString("S", "k", "", szOld));
+            Assert.Equal(new[] { "[T]", "x=y" }, File.ReadAllLines(szNew));
         }
 
         [Fact]
@@ -89,6 +92,14 @@ namespace nsTelvaFen.Tests
             Assert.False(t.DeleteSection("T"));
             Assert.True(t.WriteINIFile());
             Assert.Equal(new[] { "[S]", "j=2", "" }, File.ReadAllLines(szPath));
+
+            // 別のファイル名を渡すとそのファイルから消す
+            string szOther = MakeFile("b.ini", "[S]", "k=1", "[T]", "x=y");
+            Assert.True(t.DeleteSection("T", szOther));
+            Assert.True(t.DeleteKey("S", "j", szPath));
+            Assert.True(t.WriteINIFile());
+            Assert.Equal(new[] { "[S]", "k=1", "" }, File.ReadAllLines(szOther));
+            Assert.Equal(new[] { "[S]", "" }, File.ReadAllLines(szPath));
         }
 
         [Fact]
@@ -105,6 +116,24 @@ namespace nsTelvaFen.Tests
             Assert.True(t.WriteINIFile());
             Assert.Equal(new[] { "[S]", "k=w", "", "[T]", "x=y", "" }, File.ReadAllLines(szPath));
             Assert.Equal("y", new TelvaFen(szPath).GetPrivateProfileString("T", "x", ""));
+
+            // 別のファイル名を渡すとそのファイルに書く
+            string szOther = MakeFile("other.ini");
+            Assert.True(t.WritePrivateProfileString("O", "k", "v", szOther));
+            Assert.True(t.WriteINIFile());
+            Assert.Equal(new[] { "[O]", "k=v", "" }, File.ReadAllLines(szOther));
+            Assert.Equal(new[] { "[S]", "k=w", "", "[T]", "x=y", "" }, File.ReadAllLines(szPath));
+
+            // 読めない既存ファイルは失敗にし、上書きしない
+            string szLocked = MakeFile("locked.ini", "[S]", "k=1");
+            TelvaFen sLocked = new TelvaFen(szLocked);
+            using (new FileStream(szLocked, FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                Assert.False(sLocked.WritePrivateProfileString("S", "j", "2"));
+            }
+            Assert.NotEqual("", sLocked.ErrorMessage);
+            Assert.True(sLocked.WriteINIFile());
+            Assert.Equal(new[] { "[S]", "k=1" }, File.ReadAllLines(szLocked));
         }
 
         [Fact]
@@ -117,9 +146,12 @@ namespace nsTelvaFen.Tests
                 Thread.CurrentThread.CurrentCulture = new CultureInfo("ja-JP");
                 TelvaFen t = new TelvaFen(szPath);
                 Assert.True(t.WritePrivateProfileString("設定", "名前", "値"));
+                // 別カルチャのスレッド (ファイナライザーなど) から保存しても Shift-JIS のまま
+                Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
                 Assert.True(t.WriteINIFile());
 
                 Assert.Equal(Encoding.GetEncoding(932).GetBytes("[設定]" + Environment.NewLine + "名前=値" + Environment.NewLine + Environment.NewLine), File.ReadAllBytes(szPath));
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("ja-JP");
                 Assert.Equal("値", new TelvaFen(szPath).GetPrivateProfileString("設定", "名前", ""));
             }
             finally
