@@ -239,10 +239,10 @@ namespace nsTelvaFen
 
             bool blRetFlag;
             string szLoadSection = "";
-            string szLineStr, szKeyStr, szValueStr, szValueData;
-            int nPos, nRetLen;
+            string szLineStr, szKeyStr, szValueStr;
+            int nPos;
             string szTrimMin = " []";    // [xxxx] を (xxxx)にするときにTrimするコード群
-            Dictionary<string, string> dicCopySection = new Dictionary<string, string>();
+            Dictionary<string, string> dicCopySection;
             Encoding sEncode;
 
             // The encoding is chosen from the culture of the thread that made this object, so
@@ -278,8 +278,7 @@ namespace nsTelvaFen
                                 szLoadSection = "";
                                 while ((szLineStr = sr.ReadLine()) != null)
                                 {
-                                    nRetLen = szLineStr.Length;
-                                    if (nRetLen > 0)
+                                    if (szLineStr.Length > 0)
                                     {
                                         // Only lines starting with '[' are section headers. Spaces
                                         // and brackets are trimmed from both ends, so "[ PlayList
